@@ -95,8 +95,25 @@ namespace NorneMex
         }
         public void Dispose()
         {
-            Finalize();
+            Unadvise();
             System.GC.SuppressFinalize(this);
+        }
+        ~_DUCS_MAEvents_EventProvider()
+        {
+            Unadvise();
+        }
+        /// <summary>
+        /// Disconnects every sink helper by its cookie, then releases the connection point. Init
+        /// has not run while m_ConnectionPoint is unset, and then there is nothing to undo.
+        /// </summary>
+        private void Unadvise()
+        {
+            if (m_ConnectionPoint == null)
+                return;
+            foreach (_DUCS_MAEvents_SinkHelper sinkHelper in m_aEventSinkHelpers)
+                m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
+            m_ConnectionPoint = null;
         }
         private System.Runtime.InteropServices.ComTypes.IConnectionPointContainer m_ConnectionPointContainer;
         private System.Collections.ArrayList m_aEventSinkHelpers;
@@ -106,6 +123,34 @@ namespace NorneMex
 #pragma warning restore 1591
 namespace NorneMex
 {
+    /// <summary>
+    /// The coclass interface: the terminal's default interface under the coclass's name.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.Guid("CD84CB29-63F1-4CDE-81B6-C6462D628457")]
+    [System.Runtime.InteropServices.CoClass(typeof(JALREREN_MAClass))]
+    public interface JALREREN_MA : _DUCS_MA, _DUCS_MAEvents_Event
+    {
+    }
+
+    /// <summary>
+    /// The event source interface named on the coclass; the library raises no events that the
+    /// wrapper handles.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.Guid("6F1C439A-6901-439D-A1AE-1682C04114BB")]
+    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
+    [System.Runtime.InteropServices.TypeLibType(((System.Int16)(4096)))]
+    public interface _DUCS_MAEvents
+    {
+    }
+
+    [System.Runtime.InteropServices.ComEventInterface(typeof(_DUCS_MAEvents), typeof(_DUCS_MAEvents_EventProvider))]
+    [System.Runtime.InteropServices.TypeLibType(((System.Int16)(16)))]
+    public interface _DUCS_MAEvents_Event
+    {
+    }
+
     /// <summary>
     /// Dispatch-only interface. Calls are routed through IDispatch.Invoke by DispId, so changing a
     /// DispId breaks the binding even if the name stays the same.
