@@ -9,7 +9,7 @@ namespace NorneMex
     [System.Runtime.InteropServices.Guid("A5FACADC-57AD-4A48-B76A-47E0C9EDA376")]
     [System.Runtime.InteropServices.ComSourceInterfaces("NorneMex._DUCS_MAEvents\0\0")]
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.None)]
-    [System.Runtime.InteropServices.TypeLibType(((System.Int16)(34)))]
+    [System.Runtime.InteropServices.TypeLibType(System.Runtime.InteropServices.TypeLibTypeFlags.FCanCreate | System.Runtime.InteropServices.TypeLibTypeFlags.FControl)]
     public class JALREREN_MAClass : _DUCS_MA, JALREREN_MA, _DUCS_MAEvents_Event
     {
         /// <summary>
@@ -74,15 +74,13 @@ namespace NorneMex
     {
         private void Init()
         {
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint tmp = null;
             // Identifier of the event source interface used to look up the connection point. It
             // must match the source interface named on the coclass, or no connection point is
             // found.
-            System.Guid g = new System.Guid(new byte[] { 0x9a, 0x43, 0x1c, 0x6f, 0x1, 0x69, 0x9d, 0x43, 0xa1, 0xae, 0x16, 0x82, 0xc0, 0x41, 0x14, 0xbb });
+            System.Guid sourceInterfaceId = new System.Guid(new byte[] { 0x9a, 0x43, 0x1c, 0x6f, 0x1, 0x69, 0x9d, 0x43, 0xa1, 0xae, 0x16, 0x82, 0xc0, 0x41, 0x14, 0xbb });
             // Under the COM connection-point contract this fails with an exception when the object
             // exposes no such source interface, leaving m_ConnectionPoint unset.
-            m_ConnectionPointContainer.FindConnectionPoint(ref g, out tmp);
-            m_ConnectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint)tmp;
+            m_ConnectionPointContainer.FindConnectionPoint(ref sourceInterfaceId, out m_ConnectionPoint);
             // Keeps the sink helpers so their cookies can be used later to disconnect each handler
             // from m_ConnectionPoint.
             m_aEventSinkHelpers = new System.Collections.ArrayList();
@@ -140,13 +138,13 @@ namespace NorneMex
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.Guid("6F1C439A-6901-439D-A1AE-1682C04114BB")]
     [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
-    [System.Runtime.InteropServices.TypeLibType(((System.Int16)(4096)))]
+    [System.Runtime.InteropServices.TypeLibType(System.Runtime.InteropServices.TypeLibTypeFlags.FDispatchable)]
     public interface _DUCS_MAEvents
     {
     }
 
     [System.Runtime.InteropServices.ComEventInterface(typeof(_DUCS_MAEvents), typeof(_DUCS_MAEvents_EventProvider))]
-    [System.Runtime.InteropServices.TypeLibType(((System.Int16)(16)))]
+    [System.Runtime.InteropServices.TypeLibType(System.Runtime.InteropServices.TypeLibTypeFlags.FHidden)]
     public interface _DUCS_MAEvents_Event
     {
     }
@@ -156,7 +154,7 @@ namespace NorneMex
     /// DispId breaks the binding even if the name stays the same.
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
-    [System.Runtime.InteropServices.TypeLibType(((System.Int16)(4096)))]
+    [System.Runtime.InteropServices.TypeLibType(System.Runtime.InteropServices.TypeLibTypeFlags.FDispatchable)]
     [System.Runtime.InteropServices.Guid("CD84CB29-63F1-4CDE-81B6-C6462D628457")]
     [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
     public interface _DUCS_MA
