@@ -13,7 +13,7 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
         private readonly JalrerenStorge storage;
         private readonly CompositeDisposable disposable;
 
-        public JalrerenAdditionalOperations(IOperationService operationService, JalrerenDriver helper, JalrerenStorge storage)
+        public JalrerenAdditionalOperations(IOperationService operationService, JalrerenDriver driver, JalrerenStorge storage)
         {
             this.operationService = operationService;
             this.storage = storage;
@@ -23,22 +23,22 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
             disposable = new CompositeDisposable();
             
             disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(JalrerenLocalResources.VerifyButtonTitle,
-                x => DoOperation(x.Item2, x.Item1, helper.EndOfDay)));
+                x => DoOperation(x.Item2, x.Item1, driver.EndOfDay)));
             disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(JalrerenLocalResources.ShortReportButtonTitle,
-                x => DoOperation(x.Item2, x.Item1, helper.ShortReport)));
+                x => DoOperation(x.Item2, x.Item1, driver.ShortReport)));
             disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(JalrerenLocalResources.FullReportButtonTitle,
-                x => DoOperation(x.Item2, x.Item1, helper.FullReport)));
+                x => DoOperation(x.Item2, x.Item1, driver.FullReport)));
             
             disposable.Add(PluginContext.Operations.AddButtonToPluginsMenu(
                 JalrerenLocalResources.ChequeCopyButtonTitle,
-                x => ChequeCopy(x.Item2, x.Item1, helper)));
+                x => ChequeCopy(x.Item2, x.Item1, driver)));
             // This tuple has the printer first and the view manager second, the reverse of the
             // menu-button tuples.
             disposable.Add(PluginContext.Notifications.CafeSessionClosing
-                .Subscribe(x => DoOperation(x.Item1, x.Item2, helper.EndOfDay)));
+                .Subscribe(x => DoOperation(x.Item1, x.Item2, driver.EndOfDay)));
         }
 
-        private void ChequeCopy(IReceiptPrinter printer, Front.Api.UI.IViewManager viewManager, JalrerenDriver helper)
+        private void ChequeCopy(IReceiptPrinter printer, Front.Api.UI.IViewManager viewManager, JalrerenDriver driver)
         {
             var lastCheque = storage.LastCheque;
             // The last stored cheque number is offered as the default input.
@@ -53,7 +53,7 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
                 return;
             }
 
-            DoOperation(printer, viewManager, pb => helper.GetChequeCopy(number.Number, pb));
+            DoOperation(printer, viewManager, pb => driver.GetChequeCopy(number.Number, pb));
         }
 
 

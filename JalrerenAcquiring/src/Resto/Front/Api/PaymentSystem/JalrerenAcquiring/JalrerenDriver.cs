@@ -51,17 +51,17 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
         private const string SuccessfulLoginPrefix = "31";
         private const string ResetBuffer = "";
 
-        private const string RequiresLoginPerfix = "51";
-        private const string NoTransactionPerfix = "54";
-        private const string ErrorPerfix = "5X";
+        private const string RequiresLoginPrefix = "51";
+        private const string NoTransactionPrefix = "54";
+        private const string ErrorPrefix = "5X";
         private const string SuccessResponseCode = "00";
         private const int ResponseCodeIndex = 71;
         private const int AdditionalInfoSeparator = 27;
 
-        private const string EnterPinPerfix = "52";
+        private const string EnterPinPrefix = "52";
         private const string OnlineAuthRequest = "53";
-        private const string MessagePerfix = "5M";
-        private const int MessagePerfixLength = 14;
+        private const string MessagePrefix = "5M";
+        private const int MessagePrefixLength = 14;
 
         /// <summary>
         /// For terminal 42 and sum 1234 this gives "100000000042" + "0C" + "000000001234"; the sum
@@ -237,7 +237,7 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
 
                 // Checks only the first output block; the refund's own result is still read so the
                 // driver is drained and the error pause is recorded before the credit starts.
-                if (outBuf.StartsWith(NoTransactionPerfix))
+                if (outBuf.StartsWith(NoTransactionPrefix))
                 {
                     PluginContext.Log.WarnFormat("No URN '{0}' in current session. Executing credit operation.", URN);
                     ReadResult(jalrerenDriver, res, outBuf, viewManager);
@@ -369,7 +369,7 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
         {
             var res = jalrerenDriver.Do(inBuf, ref outBuf);
 
-            if (!outBuf.StartsWith(RequiresLoginPerfix))
+            if (!outBuf.StartsWith(RequiresLoginPrefix))
                 return res;
 
             // Keeps resending the same request while the driver answers "0", with a login pause
@@ -526,9 +526,9 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
         /// </summary>
         private string FindErrorResponse(string outBuf, int chequeNumber)
         {
-            if (outBuf.StartsWith(ErrorPerfix))
+            if (outBuf.StartsWith(ErrorPrefix))
             {
-                string errCode = outBuf.Substring(MessagePerfixLength, 2);
+                string errCode = outBuf.Substring(MessagePrefixLength, 2);
                 string errText = outBuf.Length > 16 ? outBuf.Substring(16, outBuf.Length - 16) : GetErrorText(outErrors, errCode);
                 PluginContext.Log.ErrorFormat("Response '{0}', Error code '{1}', '{2}'", outBuf, errCode, errText);
 
@@ -536,7 +536,7 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
 
                 return string.Format(Resources.JalrerenLocalResources.JALRERENErrorTerminalFormat, errCode, errText);
             }
-            else if (outBuf.StartsWith(NoTransactionPerfix))
+            else if (outBuf.StartsWith(NoTransactionPrefix))
             {
                 PluginContext.Log.ErrorFormat("Response '{0}', Cheque number '{1}'", outBuf, chequeNumber);
 
@@ -562,7 +562,7 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
 
         private void FindAndShowConsoleMessage(string outBuf, IViewManager viewManager)
         {
-            if (outBuf.StartsWith(EnterPinPerfix))
+            if (outBuf.StartsWith(EnterPinPrefix))
             {
                 viewManager.ChangeProgressBarMessage(
                     Resources.JalrerenLocalResources.EnterPIN);
@@ -576,9 +576,9 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
                 return;
             }
 
-            if (outBuf.StartsWith(MessagePerfix))
+            if (outBuf.StartsWith(MessagePrefix))
             {
-                string jalrerenResponseMessage = outBuf.Substring(MessagePerfixLength, outBuf.Length - MessagePerfixLength);
+                string jalrerenResponseMessage = outBuf.Substring(MessagePrefixLength, outBuf.Length - MessagePrefixLength);
                 viewManager.ChangeProgressBarMessage(
                     string.Format(Resources.JalrerenLocalResources.JALRERENPrefixFormat, jalrerenResponseMessage));
             }
@@ -593,20 +593,19 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
             if (!outBuf.StartsWith(additionalInfoPrefix))
                 return;
 
-            const int n = 12;
+            const int urnLength = 12;
             const int urnIndexOffset = 59;
             const int lastChequeNumberIndex = 8;
             const int lastChequeNumberLength = 4;
 
-            var outStr = outBuf.Substring(urnIndexOffset, n);
-            result.URN = outStr;
-            storage.LastCheque = int.Parse(outStr.Substring(lastChequeNumberIndex, lastChequeNumberLength));
+            var urn = outBuf.Substring(urnIndexOffset, urnLength);
+            result.URN = urn;
+            storage.LastCheque = int.Parse(urn.Substring(lastChequeNumberIndex, lastChequeNumberLength));
             storage.Save();
 
             FixTimeout(afterAdditionalInfoTimeout);
 
-            const char fieldSeparator = (char)AdditionalInfoSeparator;
-            string[] splittedStr = outBuf.Split(fieldSeparator);
+            string[] splittedStr = outBuf.Split((char)AdditionalInfoSeparator);
             // Card number, card type and a message are taken only when the block has at least four
             // fields split by character 27.
             if (splittedStr.Length > 3)
@@ -627,9 +626,9 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
             if (!outBuf.StartsWith(chequeStrPrefix))
                 return;
 
-            string tmpStr = outBuf.Substring(ChequeLinePrefixLength, outBuf.Length - ChequeLinePrefixLength);
+            string slipText = outBuf.Substring(ChequeLinePrefixLength, outBuf.Length - ChequeLinePrefixLength);
 
-            if (tmpStr.Equals(ChequeCut))
+            if (slipText.Equals(ChequeCut))
             {
                 doc.Add(new XElement(XName.Get("pagecut")));
                 return;
@@ -637,7 +636,7 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
 
             // Splitting "A\r\nB" on either character gives "A", "" and "B", so a line break
             // becomes an empty "np" element between two "center" lines.
-            var strArr = tmpStr.Split(Environment.NewLine.ToCharArray());
+            var strArr = slipText.Split(Environment.NewLine.ToCharArray());
             foreach (var innerStr in strArr)
             {
                 doc.Add(string.IsNullOrWhiteSpace(innerStr)
@@ -749,10 +748,10 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
                 }
                 // Load returns "0" on success; on any other result the handle is never created,
                 // and Inited stays false.
-                var sVer = jalrerenDriver.Load(directory);
-                if (sVer != "0")
+                var loadResult = jalrerenDriver.Load(directory);
+                if (loadResult != "0")
                 {
-                    PluginContext.Log.WarnFormat("Loading JALREREN driver failed. Load result {0}", sVer);
+                    PluginContext.Log.WarnFormat("Loading JALREREN driver failed. Load result {0}", loadResult);
                     return;
                 }
 
