@@ -315,9 +315,9 @@ namespace Resto.Front.Api.PaymentSystem.JalrerenAcquiring
                     errResponse = FindErrorResponse(outBuf, chequeNumber);
                     if (!isAdditionalError)
                     {
-                        // An error found in an additional info block only raises a warning asking
-                        // for a reprint, so the operation still counts as done when the final code
-                        // is "9".
+                        // Once an approved additional info block is read, a later error only raises
+                        // a warning asking for a reprint, so the operation still counts as done when
+                        // the final code is "9".
                         isAdditionalError = outBuf.StartsWith(additionalInfoPrefix) && string.IsNullOrEmpty(errResponse);
                     }
                     FindAndShowConsoleMessage(outBuf, viewManager);
